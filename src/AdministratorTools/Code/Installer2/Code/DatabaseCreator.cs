@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Windows.Forms;
-using TELTATRO.ActiveDirectoryKit;
 using TELTATRO.AppKit;
 using TELTATRO.CoreKit;
 using TELTATRO.LiveHelpServerKit;

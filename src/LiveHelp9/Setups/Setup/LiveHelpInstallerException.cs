@@ -1,0 +1,12 @@
+using System;
+
+namespace TELTATRO.LiveHelpInstallerKit
+{
+	public class LiveHelpInstallerException : Exception
+	{
+		public LiveHelpInstallerException(string message)
+			: base(message)
+		{
+		}
+	}
+}
