@@ -23,6 +23,11 @@ namespace Tests
 		protected static readonly string smIisConfiguration = Path.Combine(smBase, "IIS", "applicationHost.config");
 		protected readonly string mServer = NewServer();
 
+		static HostTest()
+		{
+			Environment.SetEnvironmentVariable("PATH", smBase + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+		}
+
 		protected HostTest()
 		{
 			Directory.CreateDirectory(Path.Combine(smBase, "IIS"));
@@ -32,7 +37,6 @@ namespace Tests
 			{
 				Directory.Delete(Path.Combine(smBase, "services"), true);
 			}
-			Environment.SetEnvironmentVariable("PATH", smBase + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 			Registry.TorbeTraSharedLocalMachine.Set("PulseServerWebSite", null);
 			Registry.TorbeTraSharedLocalMachine.Set("PulseServerSQLServer", null);
 		}
