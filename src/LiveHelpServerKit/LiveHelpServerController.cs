@@ -8,10 +8,7 @@ namespace TELTATRO.LiveHelpServerKit
 	{
 		#region Member fields
 
-		private readonly string mServer;
-		private readonly string mDatabaseName;
-		private readonly string mUsername;
-		private readonly string mPassword;
+		private readonly DatabaseWrapper mWrapper;
 
 		#endregion
 
@@ -24,10 +21,7 @@ namespace TELTATRO.LiveHelpServerKit
 
 		public LiveHelpServerController(string server, string databaseName, string username, string password)
 		{
-			mServer = server;
-			mDatabaseName = databaseName;
-			mUsername = username;
-			mPassword = password;
+			mWrapper = new DatabaseWrapper(server, databaseName, username, password);
 		}
 
 		#endregion
@@ -37,10 +31,10 @@ namespace TELTATRO.LiveHelpServerKit
 		/// </summary>
 		public int GetVersion()
 		{
-			using (var wrapper = new DatabaseWrapper(mServer, mDatabaseName, mUsername, mPassword))
+			mWrapper.Connect();
+			using (mWrapper)
 			{
-				wrapper.Connect();
-				using (DbCommand command = wrapper.CreateCommand())
+				using (DbCommand command = mWrapper.CreateCommand())
 				{
 					command.CommandText = "SELECT Version FROM Admin";
 					return Convert.ToInt32(command.ExecuteScalar());

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Xml;
+using TELTATRO.CoreKit;
 
 namespace TELTATRO.WebServiceKit
 {
@@ -25,7 +26,7 @@ namespace TELTATRO.WebServiceKit
 			{
 				string setting = ConfigurationManager.AppSettings["IisConfigurationFile"];
 				return setting != null
-					? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, setting)
+					? Url.StartupPath.AddFile(setting).ToFileSystemPath()
 					: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"inetsrv\config\applicationHost.config");
 			}
 		}

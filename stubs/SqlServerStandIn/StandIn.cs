@@ -34,6 +34,7 @@ namespace SqlServerStandIn
 			"CREATE TABLE IF NOT EXISTS sys.database_role_members (db, role, member, PRIMARY KEY (db, role, member))";
 
 		private string mServerFolder;
+		private string mCatalogFile;
 		private string mDatabase;
 		private readonly List<string> mAttached = new List<string>();
 
@@ -56,9 +57,10 @@ namespace SqlServerStandIn
 			{
 				throw new SqliteException(String.Format("A network-related error occurred while establishing a connection to SQL Server: the server '{0}' was not found or was not accessible.", builder["Data Source"]));
 			}
-			if (!File.Exists(Path.Combine(mServerFolder, "master.mdf")))
+			mCatalogFile = Path.Combine(mServerFolder, "master.mdf");
+			if (!File.Exists(mCatalogFile))
 			{
-				SqliteConnection.CreateFile(Path.Combine(mServerFolder, "master.mdf"));
+				SqliteConnection.CreateFile(mCatalogFile);
 			}
 			Use(":memory:", "master");
 			ChangeDatabase((string)builder["Initial Catalog"]);
@@ -164,7 +166,7 @@ namespace SqlServerStandIn
 			Inner.Open();
 			mDatabase = name;
 			mAttached.Clear();
-			Run("ATTACH DATABASE @p0 AS sys", Path.Combine(mServerFolder, "master.mdf"));
+			Run("ATTACH DATABASE @p0 AS sys", mCatalogFile);
 			Run(smCatalog);
 		}
 
