@@ -28,10 +28,10 @@ namespace Tests
 		public void GetLoginNameAcquiresThePulseAppPoolWithTheAccountForTheIisVersion()
 		{
 			var creator = new DatabaseCreator();
-			Assert.Equal(@"NT AUTHORITY\NETWORK SERVICE", creator.GetLoginName());
-			File.WriteAllText(smIisConfiguration, File.ReadAllText(smIisConfiguration).Replace("Classic", "Integrated"));
-			SetIisVersion(7, 5);
 			Assert.Equal(@"IIS AppPool\PulseAppPool", creator.GetLoginName());
+			File.WriteAllText(smIisConfiguration, File.ReadAllText(smIisConfiguration).Replace("Classic", "Integrated"));
+			SetIisVersion(7, 0);
+			Assert.Equal(@"NT AUTHORITY\NETWORK SERVICE", creator.GetLoginName());
 
 			var pool = XDocument.Load(smIisConfiguration).Descendants("applicationPools").Elements().Single(e => (string)e.Attribute("name") == "PulseAppPool");
 			Assert.Equal("Classic", (string)pool.Attribute("managedPipelineMode"));

@@ -315,7 +315,7 @@ namespace TELTATRO.LiveHelpInstallerKit
 
 				IisHelpers.AcquireAppPool("PulseAppPool", IisHelpers.AppPoolMode.Classic, appPropNameValuePair);
 
-				if (IisHelpers.GetIISVersion().Minor < 5)
+				if (IisHelpers.GetIISVersion() < new Version(7, 5))
 				{
 					var id = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.NetworkServiceSid, null);
 					var account = id.Translate(typeof(System.Security.Principal.NTAccount));
