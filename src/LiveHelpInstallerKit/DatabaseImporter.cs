@@ -430,7 +430,7 @@ FROM         [{3}].dbo.{1}
             OldCommand.CommandText = String.Format("SELECT * FROM {0}", tableName);
 
             StringList admins = null;
-            StringList senders = null;
+            StringList reviewers = null;
             Dictionary<string, bool> notificationCollection = null;
 
             int projectSetupID = -1;
@@ -481,7 +481,7 @@ FROM         [{3}].dbo.{1}
                         }
                         else if (column == "ReviewerList")
                         {
-                            senders = new StringList(value.ToString(), ';');
+                            reviewers = new StringList(value.ToString(), ';');
                         }
                         else if (column.StartsWith("Notify"))
                         {
@@ -500,7 +500,7 @@ FROM         [{3}].dbo.{1}
                     NewCommand.ExecuteNonQuery();
                     NewCommand.Parameters.Clear();
 
-                    // Insert the admins and senders
+                    // Insert the admins and reviewers
                     using (DbCommand command = NewWrapper.CreateCommand())
                     {
                         command.CommandText = "INSERT INTO ProjectUsers (ProjectSetupID, EmailAddress, NotifySearchNoResultsEnabled, NotifyTopicRatedEnabled, NotifyCommentSubmittedEnabled, NotifyCommentStatusChangedEnabled, NotifyCshCallEnabled, NotifyManifest) VALUES (@ProjectSetupID, @EmailAddress, @NotifySearchNoResultsEnabled, @NotifyTopicRatedEnabled, @NotifyCommentSubmittedEnabled, @NotifyCommentStatusChangedEnabled, @NotifyCshCallEnabled, @NotifyManifest)";
@@ -520,10 +520,10 @@ FROM         [{3}].dbo.{1}
                             command.Parameters.Clear();
                         }
 
-                        foreach (string sender in senders)
+                        foreach (string reviewer in reviewers)
                         {
                             NewWrapper.AddWithValue(command, "ProjectSetupID", projectSetupID);
-                            NewWrapper.AddWithValue(command, "EmailAddress", sender);
+                            NewWrapper.AddWithValue(command, "EmailAddress", reviewer);
                             AddNotificationValue(NewWrapper, command, "NotifySearchNoResultsEnabled", notificationCollection);
                             AddNotificationValue(NewWrapper, command, "NotifyTopicRatedEnabled", notificationCollection);
                             AddNotificationValue(NewWrapper, command, "NotifyCommentSubmittedEnabled", notificationCollection);
@@ -546,8 +546,8 @@ FROM         [{3}].dbo.{1}
 
         private void AddNotificationValue(DatabaseWrapper wrapper, DbCommand command, string notification, Dictionary<string, bool> tableNotifications)
         {
-            bool emailAddressValue = tableNotifications.ContainsKey(notification) ? tableNotifications[notification] : false;
-            wrapper.AddWithValue(command, notification, emailAddressValue);
+            bool notificationValue = tableNotifications.ContainsKey(notification) ? tableNotifications[notification] : false;
+            wrapper.AddWithValue(command, notification, notificationValue);
         }
 
         private void CopyTopicView()
@@ -711,9 +711,6 @@ INSERT INTO [{0}].dbo.BrowserStats
 SELECT     TopicID, [Timestamp], BrowserName, BrowserVersion
 FROM         [{1}].dbo.TopicView
 ";
-            oldDatabaseName = EscapeIdentifier(OldWrapper.Name);
-            newDatabaseName = EscapeIdentifier(NewWrapper.Name);
-
             NewCommand.CommandText = String.Format(sqlTemplate, newDatabaseName, oldDatabaseName);
             NewCommand.ExecuteNonQuery();
             NewCommand.Parameters.Clear();
@@ -725,9 +722,6 @@ INSERT INTO [{0}].dbo.OperatingSystemStats
 SELECT     TopicID, [Timestamp], OperatingSystem
 FROM         [{1}].dbo.TopicView
 ";
-            oldDatabaseName = EscapeIdentifier(OldWrapper.Name);
-            newDatabaseName = EscapeIdentifier(NewWrapper.Name);
-
             NewCommand.CommandText = String.Format(sqlTemplate, newDatabaseName, oldDatabaseName);
             NewCommand.ExecuteNonQuery();
             NewCommand.Parameters.Clear();
