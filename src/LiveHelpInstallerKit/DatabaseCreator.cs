@@ -17,7 +17,7 @@ namespace TELTATRO.LiveHelpInstallerKit
 		}
 		static readonly int smDatabaseVersion = 5;
 		static public bool IsInstalled(FeedbackServerWebSiteConfiguration conf)
-		 {
+		{
 			try
 			{
 				// database created?
@@ -206,8 +206,7 @@ namespace TELTATRO.LiveHelpInstallerKit
 		{
 			try
 			{
-				var svcFilename = GetServiceUrl();
-				UninstallFeedbackServerService(svcFilename);
+				UninstallFeedbackServerService(GetServiceUrl());
 			}
 			catch
 			{
@@ -260,16 +259,14 @@ namespace TELTATRO.LiveHelpInstallerKit
 				if (string.IsNullOrEmpty(dbLocation))
 				{
 					// We need to give permission for a security principal for the local machine - to let us access this from ASP.NET..
-					var k = IisDomain + @"\" + Environment.MachineName + @"$";
-					SetupSecurity(wrapper, k);
+					var machineAccount = IisDomain + @"\" + Environment.MachineName + @"$";
+					SetupSecurity(wrapper, machineAccount);
 				}
 			}
 		}
 		void SetupSecurity(ServerRawSqlWrapper wrapper)
 		{
-			var name = GetLoginName();
-
-			SetupSecurity(wrapper, name);
+			SetupSecurity(wrapper, GetLoginName());
 		}
 
 		void SetupSecurity(ServerRawSqlWrapper wrapper, string name)
@@ -308,12 +305,12 @@ namespace TELTATRO.LiveHelpInstallerKit
 				loginName = Username;
 			else
 			{
-				var appPropNameValuePair = new List<Tuple<string, object>> { new Tuple<string, object>("Enable32BitAppOnWin64", true),
+				var appPoolProperties = new List<Tuple<string, object>> { new Tuple<string, object>("Enable32BitAppOnWin64", true),
 																		  new Tuple<string, object>("ManagedRuntimeVersion", "v4.0"),
 																		  new Tuple<string, object>("AppPoolIdentityType", 2),
 				};
 
-				IisHelpers.AcquireAppPool("PulseAppPool", IisHelpers.AppPoolMode.Classic, appPropNameValuePair);
+				IisHelpers.AcquireAppPool("PulseAppPool", IisHelpers.AppPoolMode.Classic, appPoolProperties);
 
 				if (IisHelpers.GetIISVersion() < new Version(7, 5))
 				{
@@ -331,8 +328,7 @@ namespace TELTATRO.LiveHelpInstallerKit
 
 		public void SetupMaintenance()
 		{
-			var svcFilename = GetServiceUrl();
-			WindowsServiceHelpers.InstallWindowsService("TorbeTra Pulse Management Service", svcFilename, false);
+			WindowsServiceHelpers.InstallWindowsService("TorbeTra Pulse Management Service", GetServiceUrl(), false);
 		}
 
 		public override object DoThreadedJob(object arg)
@@ -343,8 +339,7 @@ namespace TELTATRO.LiveHelpInstallerKit
 
 		static IUrl GetServiceUrl()
 		{
-			var svcFilename = Url.StartupPath.AddFile("WindowsService.FeedbackServer.exe");
-			return svcFilename;
+			return Url.StartupPath.AddFile("WindowsService.FeedbackServer.exe");
 		}
 	}
 }
